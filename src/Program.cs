@@ -7,7 +7,8 @@ using System.IO.Ports;
 using System.Threading;
 using System.Timers;
 using RackPowerUPSConsole;
-using static RackPowerUPS;
+using RackPowerUPS;
+using static RackPowerUPSConsole.Program;
 
 partial class Program
 {

@@ -1,12 +1,30 @@
 using System;
 using System.Data.SQLite;
+using System.IO;
 using System.IO.Ports;
-using RackPower;
+using System.Reflection;
+using RackPowerUPS;
 
 namespace RackPowerUPSConsole
 {
     internal partial class Program
     {
+        internal static string _configFile = "config.txt";
+        internal static float CostPerKW = 0.33f;
+        internal static ulong TotalWatts;
+        internal static float TotalCost;
+        internal static int BAUD;
+        internal static int SaveFileTimer;
+        internal static bool Log2Database;
+        internal static string DbPath = "RackPowerUPS.db";
+        internal static string ConnectionString = $"Data Source={DbPath}";
+
+        internal static Assembly OnResolveAssembly(object sender, ResolveEventArgs args)
+        {
+            string file = new AssemblyName(args.Name).Name + ".dll";
+            return File.Exists(file) ? Assembly.LoadFrom(Path.GetFullPath(file)) : null;
+        }
+
         public static void InsertLog(dynamic ups)
         {
             using (SQLiteConnection conn = new SQLiteConnection(ConnectionString))

@@ -34,7 +34,7 @@ namespace RackPowerUPSConsole.Tests
             }
         }
 
-        public Process Start(string file, params IEnumerable<string> args)
+        private Process Start(string file, params IEnumerable<string> args)
         {
             ProcessStartInfo info = new ProcessStartInfo(file) { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = Folder };
             foreach (string arg in args)

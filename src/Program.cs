@@ -45,29 +45,29 @@ partial class Program
                 if(File.Exists("index.html")){
                     Console.WriteLine("Starting HTTP server on :8000");
                     new Thread(new HttpServer(8000, path => {
-                        string[] pos = path.Split('/');
+                        string[] segments = path.Split('/');
                         float pngFontSize = 24;
                         string pngColor = "000000";
                         string param = null;
                         bool toPng = false;
                         // Check if request ends with .png -> generate banner
-                        foreach(string v in pos )
+                        foreach(string segment in segments)
                         {
-                            if(v.StartsWith("size=", StringComparison.OrdinalIgnoreCase)){
+                            if(segment.StartsWith("size=", StringComparison.OrdinalIgnoreCase)){
                                 float size;
-                                if (float.TryParse(v.Substring(5), out size)){
+                                if (float.TryParse(segment.Substring(5), out size)){
                                     pngFontSize = size;
                                 }
-                            } else if(v.StartsWith("color=", StringComparison.OrdinalIgnoreCase)){
-                                pngColor = v.Substring(6);
-                            } else if(v.EndsWith(".png", StringComparison.OrdinalIgnoreCase)){
-                                param = v.Substring(0, v.Length - 4); // remove .png
+                            } else if(segment.StartsWith("color=", StringComparison.OrdinalIgnoreCase)){
+                                pngColor = segment.Substring(6);
+                            } else if(segment.EndsWith(".png", StringComparison.OrdinalIgnoreCase)){
+                                param = segment.Substring(0, segment.Length - 4); // remove .png
                                 toPng = true;
                             }
                         }
                         if (param == null) 
                         {
-                            param = pos[pos.Length - 1].Replace(".png","");
+                            param = segments[segments.Length - 1].Replace(".png","");
                         }
 
                         object outputValue = null;
@@ -414,14 +414,14 @@ partial class Program
             return;
         }
         try{
-            string[] _data = File.ReadAllText(_configFile).Split('|');
-            if(_data.Length > 1){
-                CostPerKW = float.Parse(_data[0]);
-                TotalWatts = ulong.Parse(_data[1]);
+            string[] parts = File.ReadAllText(_configFile).Split('|');
+            if(parts.Length > 1){
+                CostPerKW = float.Parse(parts[0]);
+                TotalWatts = ulong.Parse(parts[1]);
             }
-            if(_data.Length > 3){
-                COM = _data[2];
-                BAUD = int.Parse(_data[3]);
+            if(parts.Length > 3){
+                COM = parts[2];
+                BAUD = int.Parse(parts[3]);
             }
         }
         catch
@@ -504,7 +504,7 @@ partial class Program
         return commonBaudRates[selection - 1];
     }
 
-    static void PrintStatus(RackPowerUPS.RackPowerUpsClient ups)
+    static void PrintStatus(RackPowerUpsClient ups)
     {
         Console.CursorVisible = false;
 
@@ -512,7 +512,7 @@ partial class Program
         int width = 60;
 
         TotalWatts += (ulong)ups.Watts; // Ws
-        TotalCost = (float)Math.Round(((double)TotalWatts/3600.0/1000.0)*CostPerKW,3);
+        TotalCost = (float)Math.Round((TotalWatts/3600.0/1000.0)*CostPerKW,3);
 
         if(Log2Database){
             InsertLog(ups);
